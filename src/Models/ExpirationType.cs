@@ -1,0 +1,8 @@
+namespace Peltara.Client.SharedDataService.Models
+{
+    public enum ExpirationType
+    {
+        Absolute,
+        Sliding
+    }
+}
