@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.Http;
-using Swashbuckle.AspNetCore.Swagger;
+using Microsoft.OpenApi.Models;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +11,7 @@ namespace Peltara.Client.SharedDataService
     {
         private const string FormDataMimeType = "multipart/form-data";
 
-        public void Apply(Operation operation, OperationFilterContext context)
+        public void Apply(OpenApiOperation operation, OperationFilterContext context)
         {
             var fileParameterNames = context.ApiDescription.ActionDescriptor.Parameters
                 .Where(x => x.ParameterType.IsAssignableFrom(typeof(IFormFile)))
@@ -20,33 +20,33 @@ namespace Peltara.Client.SharedDataService
 
             if (fileParameterNames.Any())
             {
-                var formFileParameters = operation.Parameters
-                    .OfType<NonBodyParameter>()
-                    .Where(x => FormFilePropertyNames.Contains(x.Name))
+                operation.RequestBody ??= new OpenApiRequestBody();
+                if (!operation.RequestBody.Content.TryGetValue(FormDataMimeType, out var formData))
+                {
+                    formData = new OpenApiMediaType { Schema = new OpenApiSchema { Type = "object" } };
+                    operation.RequestBody.Content.Add(FormDataMimeType, formData);
+                }
+
+                var formFileParameters = formData.Schema.Properties.Keys
+                    .Where(x => FormFilePropertyNames.Contains(x))
                     .ToArray();
 
-                var insertIndex = operation.Parameters.IndexOf(formFileParameters.First());
                 foreach (var parameter in formFileParameters)
                 {
-                    operation.Parameters.Remove(parameter);
+                    formData.Schema.Properties.Remove(parameter);
+                    formData.Encoding.Remove(parameter);
                 }
 
                 foreach (var name in fileParameterNames)
                 {
-                    var formFileParameter = new NonBodyParameter
+                    var formFileParameter = new OpenApiSchema
                     {
-                        Name = name,
-                        In = "formData",
                         Description = "The file to upload.",
-                        Required = true,
-                        Type = "file"
+                        Type = "string",
+                        Format = "binary"
                     };
-                    operation.Parameters.Insert(insertIndex, formFileParameter);
-                }
-
-                if (!operation.Consumes.Contains(FormDataMimeType))
-                {
-                    operation.Consumes.Add(FormDataMimeType);
+                    formData.Schema.Properties[name] = formFileParameter;
+                    formData.Schema.Required.Add(name);
                 }
             }
         }

@@ -36,7 +36,7 @@ namespace Peltara.Client.SharedDataService
                 using (var db = new Db())
                 {
                     db.Database.Migrate();
-                    db.Database.ExecuteSqlCommand("VACUUM");
+                    db.Database.ExecuteSqlRaw("VACUUM");
                 }
 
                 CreateWebHostBuilder(args).Build().Run();

@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using MimeDetective;
 using MimeDetective.Extensions;
+using Swashbuckle.AspNetCore.Annotations;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using BinaryDocument = Peltara.Client.SharedDataService.Entities.BinaryDocument;
 

@@ -6,6 +6,7 @@ using Peltara.Client.SharedDataService.Entities;
 using Peltara.Client.SharedDataService.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Swashbuckle.AspNetCore.Annotations;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using Error = Peltara.Client.SharedDataService.Models.Error;
 

@@ -78,7 +78,7 @@ namespace Peltara.Client.SharedDataService.Services
         private static async Task ShrinkDbAsync(CancellationToken cancellationToken)
         {
             using var db = new Db();
-            await db.Database.ExecuteSqlCommandAsync("VACUUM", cancellationToken);
+            await db.Database.ExecuteSqlRawAsync("VACUUM", cancellationToken);
 
         }
 
