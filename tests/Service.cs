@@ -38,7 +38,8 @@ namespace Peltara.Client.SharedDataService.Tests
             info.Environment["ServiceUrls"] = $"http://127.0.0.1:{port}";
             foreach (var setting in settings)
             {
-                info.Environment[setting.Split('=')[0]] = setting.Split('=')[1];
+                var nameAndValue = setting.Split('=', 2);
+                info.Environment[nameAndValue[0]] = nameAndValue[1];
             }
             process = Process.Start(info);
             process.BeginOutputReadLine();
