@@ -102,7 +102,8 @@ namespace Peltara.Client.SharedDataService.Tests
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             var error = JObject.Parse(await response.Content.ReadAsStringAsync());
             Assert.Equal("A server error occurred.", (string)error["message"]);
-            Assert.False(string.IsNullOrEmpty((string)error["detailedMessage"]));
+            Assert.Null((string)error["detailedMessage"]);
+            Assert.Null((string)error["stackTrace"]);
             Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync("api/json/error")).StatusCode);
         }
 

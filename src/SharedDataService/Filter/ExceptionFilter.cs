@@ -9,8 +9,7 @@ namespace Peltara.Client.SharedDataService.Filter {
     public class ExceptionFilter : IExceptionFilter {
         public void OnException (ExceptionContext context) {
             Log.Exc (context.Exception.GetBaseException ());
-            Error error = new Error { Message = "A server error occurred.", DetailedMessage = context.Exception.GetBaseException ().Message };
-            error.StackTrace = context.Exception.StackTrace;
+            Error error = new Error { Message = "A server error occurred." };
             context.Result = new ObjectResult (error) { StatusCode = 500 };
         }
     }
