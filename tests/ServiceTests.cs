@@ -87,11 +87,13 @@ namespace Peltara.Client.SharedDataService.Tests
         {
             await PutJson(Http, "expiry/sliding", "Sliding", 10, new { a = 1 });
             await PutFile(Http, "expiry/absolute", Png, null, "Absolute", 1);
+            await PutJson(Http, "expiry/json", "Sliding", 1, new { a = 1 });
             await Task.Delay(2500);
 
             var sliding = JObject.Parse(await Http.GetStringAsync("api/json/expiry/sliding"));
             Assert.InRange((int)sliding["expirationSeconds"], 9, 10);
             Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync("api/files/expiry/absolute")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync("api/json/expiry/json")).StatusCode);
         }
 
         [Fact]

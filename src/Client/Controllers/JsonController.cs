@@ -75,7 +75,7 @@ namespace Peltara.Client.SharedDataService.Controllers
         {
             using (var db = new Db())
             {
-                var entity = db.JsonDocuments.SingleOrDefault(x => x.Key == key);
+                var entity = db.JsonDocuments.SingleOrDefault(x => x.Key == key && x.ExpiresUtc >= System.DateTime.UtcNow);
                 if (entity == null)
                 {
                     return this.NotFound();
